@@ -328,9 +328,11 @@ static void Relay(Peer peer, bool host)
         }
     });
     int finished = Task.WaitAny(network, local);
-    // GetResult rethrows the exception that ended the first finished loop, for example
-    // EndOfStreamException on disconnect. The peer is closed whichever loop ended first.
+    // GetResult rethrows the exception that ended the first finished loop. EndOfStreamException
+    // is a normal disconnect, so Relay returns and Main reports it as one. The peer is closed
+    // whichever loop ended first.
     try { (finished == 0 ? network : local).GetAwaiter().GetResult(); }
+    catch (EndOfStreamException) { }
     finally { peer.Client.Close(); peer.Stream.Dispose(); }
 }
 

@@ -130,7 +130,7 @@ public void HostAndJoinerRelayBothWaysUntilOneEnds()
             joiner.Send(2, "hi");
             Assert.Equal("2 hi", host.Read("2 ", "103 "));
         }
-        Assert.StartsWith("103 ", host.Read("103 "));
+        Assert.Equal("103 The other player disconnected", host.Read("103 "));
     }
 }
 
