@@ -374,7 +374,7 @@ static int Main(string[] args)
             Notify(103, "Secure connection failed: " + exception.GetBaseException().Message);
             Thread.Sleep(200);
         }
-        } // NamedPipeClientStream (the only disposable local) — disposed on scope exit
+        }
         return 0;
     }
     catch { return 1; }
