@@ -267,12 +267,12 @@ static Peer Host(int port)
 
 static Peer Join(string ip, int port, string code)
 {
-    byte[] complete = Convert.FromBase64String(code);
-    if (complete.Length != 64) throw new AuthenticationException("Invitation must be the complete host code");
+    byte[] invitation = Convert.FromBase64String(code);
+    if (invitation.Length != 64) throw new AuthenticationException("Invitation must be the complete host code");
     var expected = new byte[32];
     var token = new byte[32];
-    Buffer.BlockCopy(complete, 0, expected, 0, 32);
-    Buffer.BlockCopy(complete, 32, token, 0, 32);
+    Buffer.BlockCopy(invitation, 0, expected, 0, 32);
+    Buffer.BlockCopy(invitation, 32, token, 0, 32);
     IPAddress address;
     if (!IPAddress.TryParse(ip, out address) || address.AddressFamily != AddressFamily.InterNetwork) throw new IOException("Enter a valid host IPv4 address");
     var socket = new TcpClient(AddressFamily.InterNetwork);
